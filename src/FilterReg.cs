@@ -203,6 +203,7 @@ namespace ISAConfiguration
             rbSingle.Checked = true;
             rbEnterprise.Enabled = true;
             rbMember.Enabled = true;
+            rbConfMember.Enabled = true;
             btnApply.Text = "Register";
         }
 
@@ -215,6 +216,7 @@ namespace ISAConfiguration
             rbSingle.Enabled = false;
             rbEnterprise.Enabled = false;
             rbMember.Enabled = false;
+            rbConfMember.Enabled = false;
             btnApply.Text = "Unregister";
         }
 
@@ -667,8 +669,9 @@ namespace ISAConfiguration
                         MessageBox.Show("Filter unregistered", "PINsafe ISA Filter",
                             MessageBoxButtons.OK, MessageBoxIcon.Information);
 
-                        // The type is reset on the settings object held by this form.
+                        // The type is reset and saved, so the next launch opens in register mode.
                         settings.RegType = FilterRegistrationType.NotRegistered;
+                        settings.SaveSettings();
                     }
                     else
                     {
