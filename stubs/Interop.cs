@@ -46,7 +46,7 @@ namespace Microsoft.Isa.Interop
         public FPCArray GetContainingArray()
         {
             string name = store.Values("Server", "array").FirstOrDefault();
-            return store.ArrayNames().Contains(name) ? new FPCArray(store.Extensions("Array " + name)) : null;
+            return store.ArrayNames().Contains(name) ? store.Array(name) : null;
         }
 
         public FPCServer GetContainingServer()
@@ -71,7 +71,7 @@ namespace Microsoft.Isa.Interop
 
         public FPCEnterprise Enterprise
         {
-            get { CheckConnected(); return new FPCEnterprise(store.Extensions("Enterprise")); }
+            get { CheckConnected(); return new FPCEnterprise(new FPCExtensions(store, "Enterprise")); }
         }
 
         public FPCArrays Arrays
@@ -79,7 +79,7 @@ namespace Microsoft.Isa.Interop
             get
             {
                 CheckConnected();
-                return new FPCArrays(store.ArrayNames().Select(n => new FPCArray(store.Extensions("Array " + n))).ToList());
+                return new FPCArrays(store.ArrayNames().Select(store.Array).ToList());
             }
         }
 
@@ -260,7 +260,7 @@ namespace Microsoft.Isa.Interop
 
         internal Store(string path) { this.path = path; }
 
-        internal FPCExtensions Extensions(string section) { return new FPCExtensions(this, section); }
+        internal FPCArray Array(string name) { return new FPCArray(new FPCExtensions(this, "Array " + name)); }
 
         internal List<string> ArrayNames()
         {
