@@ -5,7 +5,7 @@
  * registered, the user picks a scope and the Apply button registers the filter. If something is
  * registered, the choices are locked and the same button unregisters. Each Register method walks
  * the object chain from an FPCClass root, sets a status message before every step and returns it
- * to the click handler, which shows it and saves the chosen type.
+ * to the click handler, which shows it and, on success, saves the chosen type.
  */
 using System;
 using System.Collections.Generic;
@@ -334,9 +334,10 @@ namespace ISAConfiguration
         private bool RegisterEnterprise(out string result)
         {
             result = "ISA Server not found";
+            FPCClass fpc = null;
             try
             {
-                FPCClass fpc = new FPCClass();
+                fpc = new FPCClass();
 
                 result = "Cannot connect to configuration storage server";
                 // With all arguments empty, the connection uses the default configuration storage
@@ -490,9 +491,6 @@ namespace ISAConfiguration
                     fpcFilters.Save(false, true);
                 }
 
-                // Disconnect from configuration storage
-                fpc.DisconnectFromConfigurationStorageServer();
-
                 if (bExisting)
                 {
                     result = "Filter already registered";
@@ -505,9 +503,24 @@ namespace ISAConfiguration
             }
             catch (Exception e)
             {
-                // On failure the method leaves by this catch, before reaching the disconnect call.
                 result += "\n" + e;
                 return false;
+            }
+            finally
+            {
+                // Disconnect from configuration storage on every way out, early returns and
+                // failures included. As in Unregister, a failed disconnect is ignored.
+                try
+                {
+                    if (null != fpc)
+                    {
+                        fpc.DisconnectFromConfigurationStorageServer();
+                    }
+                }
+                catch (Exception)
+                {
+                    // Ignore
+                }
             }
         }
 
@@ -655,10 +668,13 @@ namespace ISAConfiguration
                             MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
 
-                    // SaveSettings writes the chosen type, so the next launch opens in unregister
-                    // mode with this scope checked.
-                    settings.RegType = regType;
-                    settings.SaveSettings();
+                    // After a successful registration SaveSettings writes the chosen type, so the
+                    // next launch opens in unregister mode with this scope checked.
+                    if (true == b)
+                    {
+                        settings.RegType = regType;
+                        settings.SaveSettings();
+                    }
                 }
                 else
                 {

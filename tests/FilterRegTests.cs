@@ -111,6 +111,7 @@ namespace ISAConfiguration.Tests
             Fresh.Registry();
             store = Fresh.Store("[Enterprise]\n");
             Assert.StartsWith("No arrays found", Apply("rbEnterprise"));
+            Assert.Equal(FilterRegistrationType.NotRegistered, new Settings().RegType);
         }
 
         [Fact]
