@@ -218,7 +218,7 @@ namespace ISAConfiguration
                 key.SetValue(USE_PASSWORD_KEY, 0, RegistryValueKind.DWord);
                 key.SetValue(INCLUDE_HOST_NAMES_KEY, 0, RegistryValueKind.DWord);
                 key.SetValue(HOST_NAMES_KEY, new string[0], RegistryValueKind.MultiString);
-                key.SetValue(FILTER_REG_TYPE_KEY, 0, RegistryValueKind.DWord);
+                key.SetValue(FILTER_REG_TYPE_KEY, FILTER_REG_TYPE_DEFAULT, RegistryValueKind.DWord);
             }
         }
 
