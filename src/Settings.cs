@@ -118,57 +118,55 @@ namespace ISAConfiguration
 
             try
             {
+                key = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY, true);
+                if (key == null)
                 {
-                    key = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY, true);
-                    if (key == null)
-                    {
-                        // First time app has been run so set defaults
-                        SetDefaults();
-                        // Reopened because SetDefaults created and disposed its own handle; from
-                        // here on key is the handle released in finally.
-                        key = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY, true);    
-                    }
-                    // GetValue's default applies only when the name is missing; a present value of
-                    // another kind is returned as is, so "as string" yields null for a non-string
-                    // value.
-                    server = key.GetValue(SERVER_KEY, SERVER_DEFAULT) as string;
-                    // A DWORD comes back as a boxed int, so the cast gives the port directly, e.g.
-                    // 8080 when the defaults were just written.
-                    port = (int)(key.GetValue(PORT_KEY, PORT_DEFAULT));
-                    context = key.GetValue(CONTEXT_KEY, CONTEXT_DEFAULT) as string;
-                    ssl = GetRegistryBool(key, SSL_KEY, SSL_DEFAULT);
-                    selfSigned = GetRegistryBool(key, SELF_SIGNED_KEY, SELF_SIGNED_DEFAULT);
-                    secret = key.GetValue(SECRET_KEY, SECRET_DEFAULT) as string;
-                    authenticate = GetRegistryBool(key, AUTHENTICATE_KEY, AUTHENTICATE_DEFAULT);
-                    ignoreDomain = GetRegistryBool(key, IGNORE_DOMAIN_KEY, IGNORE_DOMAIN_DEFAULT);
-                    allowNonPINsafeUsers = GetRegistryBool(key, ALLOW_NON_PINSAFE_KEY, ALLOW_NON_PINSAFE_DEFAULT);
-                    useDualChannel = GetRegistryBool(key, USE_DUAL_CHANNEL_KEY, USE_DUAL_CHANNEL_DEFAULT);
-                    usePassword = GetRegistryBool(key, USE_PASSWORD_KEY, USE_PASSWORD_DEFAULT);
-                    includeHostNames = GetRegistryBool(key, INCLUDE_HOST_NAMES_KEY, INCLUDE_HOST_NAMES_DEFAULT);
-
-                    int regVal = (int)(key.GetValue(FILTER_REG_TYPE_KEY, FILTER_REG_TYPE_DEFAULT));
-                    // Unknown numbers are replaced, e.g. a stored 7 that matches no
-                    // FilterRegistrationType member becomes the default 0.
-                    regType = (FilterRegistrationType)(Enum.IsDefined(typeof(FilterRegistrationType), regVal) ? regVal : FILTER_REG_TYPE_DEFAULT);
-
-                    // Rebuilt from scratch on each load so names from an earlier load never
-                    // linger.
-                    hostNames = new List<string>();
-                    object value = key.GetValue(HOST_NAMES_KEY);
-                    if (value is string[])
-                    {
-                        foreach (string val in (string[])value)
-                        {
-                            hostNames.Add(val);
-                        }
-                    }
-                    
-
-                    isaServerLocation = key.GetValue(ISA_SERVER_FOLDER_KEY, ISA_SERVER_FOLDER_DEFAULT) as string;
-
-                    // A fresh load matches the registry, so there is nothing pending to save.
-                    isDirty = false;
+                    // First time app has been run so set defaults
+                    SetDefaults();
+                    // Reopened because SetDefaults created and disposed its own handle; from
+                    // here on key is the handle released in finally.
+                    key = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY, true);    
                 }
+                // GetValue's default applies only when the name is missing; a present value of
+                // another kind is returned as is, so "as string" yields null for a non-string
+                // value.
+                server = key.GetValue(SERVER_KEY, SERVER_DEFAULT) as string;
+                // A DWORD comes back as a boxed int, so the cast gives the port directly, e.g.
+                // 8080 when the defaults were just written.
+                port = (int)(key.GetValue(PORT_KEY, PORT_DEFAULT));
+                context = key.GetValue(CONTEXT_KEY, CONTEXT_DEFAULT) as string;
+                ssl = GetRegistryBool(key, SSL_KEY, SSL_DEFAULT);
+                selfSigned = GetRegistryBool(key, SELF_SIGNED_KEY, SELF_SIGNED_DEFAULT);
+                secret = key.GetValue(SECRET_KEY, SECRET_DEFAULT) as string;
+                authenticate = GetRegistryBool(key, AUTHENTICATE_KEY, AUTHENTICATE_DEFAULT);
+                ignoreDomain = GetRegistryBool(key, IGNORE_DOMAIN_KEY, IGNORE_DOMAIN_DEFAULT);
+                allowNonPINsafeUsers = GetRegistryBool(key, ALLOW_NON_PINSAFE_KEY, ALLOW_NON_PINSAFE_DEFAULT);
+                useDualChannel = GetRegistryBool(key, USE_DUAL_CHANNEL_KEY, USE_DUAL_CHANNEL_DEFAULT);
+                usePassword = GetRegistryBool(key, USE_PASSWORD_KEY, USE_PASSWORD_DEFAULT);
+                includeHostNames = GetRegistryBool(key, INCLUDE_HOST_NAMES_KEY, INCLUDE_HOST_NAMES_DEFAULT);
+
+                int regVal = (int)(key.GetValue(FILTER_REG_TYPE_KEY, FILTER_REG_TYPE_DEFAULT));
+                // Unknown numbers are replaced, e.g. a stored 7 that matches no
+                // FilterRegistrationType member becomes the default 0.
+                regType = (FilterRegistrationType)(Enum.IsDefined(typeof(FilterRegistrationType), regVal) ? regVal : FILTER_REG_TYPE_DEFAULT);
+
+                // Rebuilt from scratch on each load so names from an earlier load never
+                // linger.
+                hostNames = new List<string>();
+                object value = key.GetValue(HOST_NAMES_KEY);
+                if (value is string[])
+                {
+                    foreach (string val in (string[])value)
+                    {
+                        hostNames.Add(val);
+                    }
+                }
+                
+
+                isaServerLocation = key.GetValue(ISA_SERVER_FOLDER_KEY, ISA_SERVER_FOLDER_DEFAULT) as string;
+
+                // A fresh load matches the registry, so there is nothing pending to save.
+                isDirty = false;
             }
             finally
             {
